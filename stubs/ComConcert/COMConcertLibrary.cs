@@ -56,25 +56,17 @@ namespace com.ingenico.cli.comconcert
         {
             public readonly int eposNumber;
             public readonly int amount;
-            public readonly bool needResponse;
-            public readonly byte paymentMode;
             public readonly byte paymentType;
             public readonly int currency;
             public readonly string privateData;
-            public readonly bool immediateAnswer;
-            public readonly bool forceOnline;
 
             public SerialPortSend(int eposNumber, int amount, bool needResponse, byte paymentMode, byte paymentType, int currency, string privateData, bool immediateAnswer, bool forceOnline)
             {
                 this.eposNumber = eposNumber;
                 this.amount = amount;
-                this.needResponse = needResponse;
-                this.paymentMode = paymentMode;
                 this.paymentType = paymentType;
                 this.currency = currency;
                 this.privateData = privateData;
-                this.immediateAnswer = immediateAnswer;
-                this.forceOnline = forceOnline;
             }
         }
 
