@@ -128,7 +128,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         throw new PaymentActionFailedException("UNKNOWN ERROR");
                 }
 
-                int eposnumber = 1;
+                int eposnumber = Settings.Default.EposNumber;
                 bool needresponse = true;
                 byte paymentMode = 0; // if all SourceOfData bytes are  0 - > normal mode
                 PluginContext.Log.Info("Reversal");
@@ -233,8 +233,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 }
 
 
-                // The port is closed only on the success path. Every throw above skips
-                // ConcertStop_ and goes straight to the catch.
+                // The port is closed here on the success path. Every throw above goes straight to
+                // the catch, which closes it too.
                 ConcertErrMsg ERRMSG3 = COMConcertLibrary.ConcertStop_();
                 if (ERRMSG3 == ConcertErrMsg.CONCERT_ERR_NONE)
                     PluginContext.Log.Info("Close COM OK");
@@ -245,6 +245,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
             catch (Exception err)
             {
                 PluginContext.Log.Error(err.Message);
+                // Every failure stops the port too, so a retry or the next payment can open it.
+                COMConcertLibrary.ConcertStop_();
                 return false;
             }
             finally
@@ -417,7 +419,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         {
                             // The retry loop works as in Pay: a successful reversal throws, and
                             // declining the retry returns normally.
-                            if (Reversal(txn, PluginContext.Operations.GetOrderById(orderId.Value).Number, printer, pb, Settings.Default.Currency))
+                            if (Reversal(txn, order, printer, pb, Settings.Default.Currency))
                             {
                                 throw new PaymentActionFailedException("Reverse");
                             }
@@ -557,7 +559,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 ConcertTxnStatus transactionStatus = dataReceive1.getTransactionStatus();
                 // Only a complete status continues. Failed, user-cancelled and any other status
                 // print the ErrorCheque template from settings and then throw, so no slip is
-                // requested and the port is not stopped.
+                // requested and the catch below stops the port.
                 switch (transactionStatus)
                 {
                     case ConcertTxnStatus.TRANSACTION_STATUS_COMPLETE:
@@ -634,6 +636,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
             catch (Exception e)
             {
                 PluginContext.Log.Info(e.ToString());
+                // Every failure stops the port too, so the next payment can open it.
+                COMConcertLibrary.ConcertStop_();
                 throw;
             }
             finally

@@ -124,7 +124,8 @@ namespace com.ingenico.cli.comconcert
 
         public static ConcertErrMsg ConcertStart_(uint port, uint speed, uint dataBits, uint parity, uint stopBits, uint handshake)
         {
-            if (port < 1 || port > 255)
+            // A port that a start holds open until its stop can't be opened again.
+            if (port < 1 || port > 255 || portOpen)
             {
                 return ConcertErrMsg.CONCERT_ERR_CANNOT_OPEN_PORT;
             }

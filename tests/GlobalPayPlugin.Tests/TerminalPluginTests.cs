@@ -41,6 +41,7 @@ namespace GlobalPayPlugin.Tests
         public void Dispose()
         {
             plugin.Dispose();
+            COMConcertLibrary.ConcertStop_();
             COMConcertLibrary.CardHolder = COMConcertLibrary.CardHolderAction.Approve;
             Settings.Default.Reload();
         }
@@ -100,6 +101,9 @@ namespace GlobalPayPlugin.Tests
             var lines = printer.Slips.Single().Doc.Elements("left").Select(l => l.Value).ToList();
             Assert.Contains("Order: 7", lines);
             Assert.Contains("Table: 3", lines);
+            // The port was stopped after the failure, so the next payment opens it.
+            Pay(5m);
+            Assert.NotNull(context.RollbackData);
         }
 
         [Fact]
@@ -126,6 +130,8 @@ namespace GlobalPayPlugin.Tests
             unknown.SetRollbackData("999999");
             var e = Assert.Throws<PaymentActionFailedException>(() => processor.EmergencyCancelPayment(12.34m, order.Id, Guid.Empty, Guid.NewGuid(), null, null, printer, null, unknown, progressBar));
             Assert.Equal("Reverse failed", e.Message);
+            // The port was stopped after the failed reversal, so the next payment opens it.
+            Pay(1m);
         }
 
         [Fact]
