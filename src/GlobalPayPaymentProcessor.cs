@@ -64,13 +64,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
             // The sum is converted to minor units, and Decimal.ToInt32 truncates toward zero. For
             // example, 12.345 becomes 1234, and 12.34 becomes 1234. Sums above int range throw
             // OverflowException.
-            int amount = Decimal.ToInt32((decimal)(sum * 100)); // в центах
+            int amount = Decimal.ToInt32(sum * 100); // в центах
             int currency_code = Settings.Default.Currency; // код валюты
-            var printer1 = printer; // принтер
             var date = id?.OpenTime ?? DateTime.Now; // время открытия ордера
             var table = id?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
             bool signatureVerifiedSuccesfully;
-            string txn = PayOrRefund(order, amount, currency_code, printer1, date, table, pb, false, out signatureVerifiedSuccesfully, context);
+            string txn = PayOrRefund(order, amount, currency_code, printer, date, table, pb, false, out signatureVerifiedSuccesfully, context);
             PluginContext.Log.InfoFormat("TXN:{0}", txn);
             // The rollback data is stored before the signature question, so an emergency cancel
             // started from here can still find txn.
@@ -106,7 +105,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
             {
                 // This timeout is a fixed literal, while PayOrRefund derives its timeout from the
                 // Timeout setting in whole seconds.
-                uint timeout = (uint)240000;
+                uint timeout = 240000;
                 COMConcertLibrary.LoadLibrary("ComConcert.dll");
                 // The port number comes from settings. The remaining arguments are the same fixed
                 // line parameters that PayOrRefund uses.
@@ -135,7 +134,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // The reversal is sent with the same payment type byte and the same currency that
                 // a refund uses, and with a zero amount. The transaction to undo is identified
                 // only by the "REV" prefix plus txn in the invoice field.
-                byte paymentType = (byte)49;
+                byte paymentType = 49;
                 bool immediate_answer = false;
                 bool force_online = false;
                 PluginContext.Log.InfoFormat("REV{0}", txn);
@@ -397,13 +396,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
             var o = PluginContext.Operations.TryGetOrderById(orderId ?? default(Guid));
             var order = o?.Number ?? 1; // номер заказа
             // The sum is converted to minor units and truncated. For example, 7.999 gives 799.
-            int amount = Decimal.ToInt32((decimal)(sum * 100)); //в центах
+            int amount = Decimal.ToInt32(sum * 100); //в центах
             int currency_code = Settings.Default.Currency; // код валюты
-            var printer1 = printer; // принтер
             var date = o?.OpenTime ?? DateTime.Now; // время открытия ордера
             var table = o?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
             bool signatureVerifiedSuccesfully;
-            string txn = PayOrRefund(order, amount, currency_code, printer1, date, table, pb, true, out signatureVerifiedSuccesfully, context);
+            string txn = PayOrRefund(order, amount, currency_code, printer, date, table, pb, true, out signatureVerifiedSuccesfully, context);
             if (signatureVerifiedSuccesfully)
             {
                 // SIGNED
@@ -494,12 +492,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 if (refund)
                 {
                     PluginContext.Log.Info("REFUND");
-                    paymentType = (byte)49;
+                    paymentType = 49;
                 }
                 else
                 {
                     PluginContext.Log.Info("PAY");
-                    paymentType = (byte)48;
+                    paymentType = 48;
                 }
 
                 // Every pay and refund sends this same invoice text, so the terminal's reply is
