@@ -58,16 +58,16 @@ namespace Resto.Front.Api.GlobalPayPlugin
         {
             // orderid.Value throws when no order id is passed. The null checks below cover only a
             // lookup that returns null.
-            IOrder id = PluginContext.Operations.GetOrderById(orderid.Value);
+            IOrder foundOrder = PluginContext.Operations.GetOrderById(orderid.Value);
             // Order number 1 and table "1" are used when the order is not found.
-            var order = id?.Number ?? 1; // номер заказа
+            var order = foundOrder?.Number ?? 1; // номер заказа
             // The sum is converted to minor units, and Decimal.ToInt32 truncates toward zero. For
             // example, 12.345 becomes 1234, and 12.34 becomes 1234. Sums above int range throw
             // OverflowException.
             int amount = Decimal.ToInt32(sum * 100); // в центах
             int currency_code = Settings.Default.Currency; // код валюты
-            var date = id?.OpenTime ?? DateTime.Now; // время открытия ордера
-            var table = id?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
+            var date = foundOrder?.OpenTime ?? DateTime.Now; // время открытия ордера
+            var table = foundOrder?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
             bool signatureVerifiedSuccesfully;
             string txn = PayOrRefund(order, amount, currency_code, printer, date, table, pb, false, out signatureVerifiedSuccesfully, context);
             PluginContext.Log.InfoFormat("TXN:{0}", txn);
@@ -89,7 +89,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         // When the reversal fails, the cashier chooses between retrying and
                         // leaving the loop, and leaving the loop returns normally, so the payment
                         // stays accepted.
-                        if (Reversal(txn, PluginContext.Operations.GetOrderById(id.Id).Number, printer, pb, Settings.Default.Currency))
+                        if (Reversal(txn, PluginContext.Operations.GetOrderById(foundOrder.Id).Number, printer, pb, Settings.Default.Currency))
                         {
                             throw new PaymentActionFailedException("Purchase cancelled. Reversal done");
                         }
@@ -138,7 +138,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 bool immediate_answer = false;
                 bool force_online = false;
                 PluginContext.Log.InfoFormat("REV{0}", txn);
-                COMConcertLibrary.SerialPortSend dataSend1 = new COMConcertLibrary.SerialPortSend
+                COMConcertLibrary.SerialPortSend dataSend = new COMConcertLibrary.SerialPortSend
                 (eposnumber, 0, needresponse, paymentMode, paymentType, currency, "REV"+txn, immediate_answer, force_online);
 
                 
@@ -154,8 +154,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // The progress bar is registered only for the terminal exchanges. The finally
                 // block always unregisters it, including when a throw occurs before this line.
                 TerminalPlugin.SetProgressBar(pb);
-                COMConcertLibrary.SerialPortReceive dataReceive1 = new COMConcertLibrary.SerialPortReceive();
-                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend1, ref dataReceive1, timeout);
+                COMConcertLibrary.SerialPortReceive dataReceive = new COMConcertLibrary.SerialPortReceive();
+                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
 
                 switch (errMSG)
                 {
@@ -184,24 +184,24 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         PluginContext.Log.Info("UNKNOWN ERROR");
                         throw new PaymentActionFailedException("UNKNOWN ERROR");
                 }
-                PluginContext.Log.InfoFormat("Non concert data:{0}", dataReceive1.nonConcertData);
+                PluginContext.Log.InfoFormat("Non concert data:{0}", dataReceive.nonConcertData);
                 // A transaction that returns no error is still treated as a failed reversal unless
                 // the terminal's free-text reply contains "REV_DONE".
-                if (!dataReceive1.nonConcertData.Contains("REV_DONE"))
+                if (!dataReceive.nonConcertData.Contains("REV_DONE"))
                 {
                     throw new PaymentActionFailedException("Reversal failed");
                 }
                 // The second exchange asks the terminal for the reversal slip. It reuses
-                // dataReceive1, so the slip XML replaces the REV_DONE reply.
-                dataSend1 = new COMConcertLibrary.SerialPortSend
+                // dataReceive, so the slip XML replaces the REV_DONE reply.
+                dataSend = new COMConcertLibrary.SerialPortSend
                 (eposnumber, 0, needresponse, paymentMode,paymentType, currency, "TICKET", immediate_answer, force_online);
                 
-                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend1, ref dataReceive1, timeout);
+                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
 
                 // The slip is printed before the exchange result is checked, so a failed ticket
                 // request still tries to print whatever data is present. An empty reply prints
                 // nothing.
-                PrintReciept(printer, dataReceive1);
+                PrintReciept(printer, dataReceive);
 
                 switch (errMSG)
                 {
@@ -234,8 +234,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 // The port is closed here on the success path. Every throw above goes straight to
                 // the catch, which closes it too.
-                ConcertErrMsg ERRMSG3 = COMConcertLibrary.ConcertStop_();
-                if (ERRMSG3 == ConcertErrMsg.CONCERT_ERR_NONE)
+                ConcertErrMsg stopErrMSG = COMConcertLibrary.ConcertStop_();
+                if (stopErrMSG == ConcertErrMsg.CONCERT_ERR_NONE)
                     PluginContext.Log.Info("Close COM OK");
                 else
                     PluginContext.Log.Info("UNKNOWN ERROR");
@@ -393,13 +393,13 @@ namespace Resto.Front.Api.GlobalPayPlugin
         {
             // TryGetOrderById is used with an empty Guid when no order id is given. In that case
             // the fallback order number and table apply.
-            var o = PluginContext.Operations.TryGetOrderById(orderId ?? default(Guid));
-            var order = o?.Number ?? 1; // номер заказа
+            var foundOrder = PluginContext.Operations.TryGetOrderById(orderId ?? default(Guid));
+            var order = foundOrder?.Number ?? 1; // номер заказа
             // The sum is converted to minor units and truncated. For example, 7.999 gives 799.
             int amount = Decimal.ToInt32(sum * 100); //в центах
             int currency_code = Settings.Default.Currency; // код валюты
-            var date = o?.OpenTime ?? DateTime.Now; // время открытия ордера
-            var table = o?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
+            var date = foundOrder?.OpenTime ?? DateTime.Now; // время открытия ордера
+            var table = foundOrder?.Tables.FirstOrDefault()?.Number.ToString() ?? "1"; // номер стола
             bool signatureVerifiedSuccesfully;
             string txn = PayOrRefund(order, amount, currency_code, printer, date, table, pb, true, out signatureVerifiedSuccesfully, context);
             if (signatureVerifiedSuccesfully)
@@ -506,7 +506,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 bool immediate_answer = false;
                 bool force_online = false;
 
-                COMConcertLibrary.SerialPortSend dataSend1 = new COMConcertLibrary.SerialPortSend
+                COMConcertLibrary.SerialPortSend dataSend = new COMConcertLibrary.SerialPortSend
                 (eposnumber, amount, needresponse,
                 paymentMode, paymentType, currency_code,
                 invoice_number, immediate_answer, force_online);
@@ -521,8 +521,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // Registered after the port opens. The finally block unregisters it on every exit,
                 // including an early throw.
                 TerminalPlugin.SetProgressBar(pb);
-                COMConcertLibrary.SerialPortReceive dataReceive1 = new COMConcertLibrary.SerialPortReceive();
-                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend1, ref dataReceive1, timeout);
+                COMConcertLibrary.SerialPortReceive dataReceive = new COMConcertLibrary.SerialPortReceive();
+                errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
 
                 switch (errMSG)
                 {
@@ -551,10 +551,10 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         PluginContext.Log.Info("UNKNOWN ERROR");
                         throw new PaymentActionFailedException("UNKNOWN ERROR");
                 }
-                PluginContext.Log.Info("AMOUNT "+dataReceive1.getAmount());
-                PluginContext.Log.Info("CURRENCY "+dataReceive1.getCurrency());
+                PluginContext.Log.Info("AMOUNT "+dataReceive.getAmount());
+                PluginContext.Log.Info("CURRENCY "+dataReceive.getCurrency());
                 //If there are no errors, process the result data
-                ConcertTxnStatus transactionStatus = dataReceive1.getTransactionStatus();
+                ConcertTxnStatus transactionStatus = dataReceive.getTransactionStatus();
                 // Only a complete status continues. Failed, user-cancelled and any other status
                 // print the ErrorCheque template from settings and then throw, so no slip is
                 // requested and the catch below stops the port.
@@ -605,12 +605,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         }
                 }
                 
-                // The slip request reuses dataReceive1, so the payment reply is overwritten by the
+                // The slip request reuses dataReceive, so the payment reply is overwritten by the
                 // slip XML. signature_verification is assigned only inside PrintCheque, and a
                 // throw there leaves the out value to the exception path.
                 string txn = PrintCheque(amount, currency_code, printer, eposnumber, needresponse, 
                                         paymentMode, paymentType, immediate_answer, force_online, 
-                                        dataReceive1, timeout, 
+                                        dataReceive, timeout, 
                                         out signature_verification, out string authCode, out string card);
 
                 // Keeps at most the last four characters of the card text. For example,
@@ -624,8 +624,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // is returned, and the caller stores it as rollback data.
                 context.SetCustomData(authdata);
 
-                ConcertErrMsg ERRMSG3 = COMConcertLibrary.ConcertStop_();
-                if (ERRMSG3 == ConcertErrMsg.CONCERT_ERR_NONE)
+                ConcertErrMsg stopErrMSG = COMConcertLibrary.ConcertStop_();
+                if (stopErrMSG == ConcertErrMsg.CONCERT_ERR_NONE)
                     PluginContext.Log.Info("Close COM OK");
                 else
                     PluginContext.Log.Info("UNKNOWN ERROR");
@@ -666,12 +666,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
             COMConcertLibrary.SerialPortReceive dataReceive, uint timeout,
             out bool signature_verification, out string auth_code, out string card)
         {
-            var XDataSend1 = new COMConcertLibrary.SerialPortSend
+            var dataSend = new COMConcertLibrary.SerialPortSend
                (eposnumber, amount, needresponse,
                paymentMode, paymentType, currency_code,
                "TICKET", immediate_answer, force_online);
 
-            ConcertErrMsg errMSG = COMConcertLibrary.ConcertTransaction_(ref XDataSend1, ref dataReceive, timeout);
+            ConcertErrMsg errMSG = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
 
             switch (errMSG)
             {
