@@ -89,7 +89,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         // When the reversal fails, the cashier chooses between retrying and
                         // leaving the loop, and leaving the loop returns normally, so the payment
                         // stays accepted.
-                        if (Reversal(txn, PluginContext.Operations.GetOrderById(foundOrder.Id).Number, printer, pb, Settings.Default.Currency))
+                        if (Reversal(txn, order, printer, pb, Settings.Default.Currency))
                         {
                             throw new PaymentActionFailedException("Purchase cancelled. Reversal done");
                         }
